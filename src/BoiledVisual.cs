@@ -139,10 +139,11 @@ public sealed class BoiledVisual : MonoBehaviour
             (gameStandingHeight * localRescale / referencePlayerMeters);
         holder.localScale = Vector3.one * (targetHeight / authoredHeight) *
             Mathf.Clamp(Plugin.Instance.Scale.Value, .01f, 20f);
-        // Only the haunted local player sees the model; everyone else gets renderers that are
-        // disabled and moved to layer 23.
+        // Only the haunted, living local player sees the model; everyone else gets renderers that
+        // are disabled and moved to layer 23.
         bool visible = requestedVisible && !ComaManager.Holds(girl) && !girl.isEnemyDead &&
             GameNetworkManager.Instance && GameNetworkManager.Instance.localPlayerController &&
+            !GameNetworkManager.Instance.localPlayerController.isPlayerDead &&
             girl.hauntingPlayer == GameNetworkManager.Instance.localPlayerController;
         // The originals are hidden every frame, since game code may turn them back on.
         foreach (var original in originals) if (original) original.forceRenderingOff = true;
