@@ -58,6 +58,7 @@ namespace Unity.Netcode
         bool Listen() { IsListening = true; CustomMessagingManager = new CustomMessagingManager(this); return true; }
 
         public void Shutdown() { IsListening = false; peers.Remove(this); }
+        void OnDestroy() => Shutdown();
 
         internal NetworkManager Peer(ulong clientId) => IsListening ? peers.FirstOrDefault(p => p.IsListening && p.LocalClientId == clientId) : null;
     }
