@@ -26,7 +26,7 @@ public static class Host
     {
         Paths.ConfigPath = configFolder;
         var metadata = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
-        Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = location };
+        Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Location = location };
         return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
     }
 

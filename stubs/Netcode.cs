@@ -86,7 +86,6 @@ namespace Unity.Netcode
         readonly MemoryStream buffer;
         readonly int capacity;
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { buffer = new MemoryStream(); capacity = size; }
-        public int Length => (int)buffer.Length;
         public void WriteValueSafe(in ulong value) => Write(BitConverter.GetBytes(value));
         public void WriteValueSafe(in bool value) => Write(new[] { (byte)(value ? 1 : 0) });
         void Write(byte[] bytes)

@@ -29,7 +29,7 @@ namespace UnityEngine
             keywords = new HashSet<string>(source.keywords);
         }
         public Shader shader { get; set; }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Texture mainTexture => GetTexture("_MainTex");
         public bool HasProperty(string property) => properties.ContainsKey(property);
         T Get<T>(string property) => properties.TryGetValue(property, out var v) ? (T)v : default;
         public Texture GetTexture(string property) => Get<Texture>(property);
