@@ -51,6 +51,8 @@ public sealed class ComaTests : Scene
         var face = Face(camera);
         Assert.Equal((0f, 0f, 2.2f), (MathF.Round(face.x, 3), MathF.Round(face.y, 3), MathF.Round(face.z, 3)));
 
+        girl.currentBehaviourStateIndex = 1;
+        girl.agent.speed = 2;
         player.transform.position = new Vector3(9, 0, 9);
         player.Jump_performed(default);
         player.Look_performed(new InputAction.CallbackContext(new Vector2(10000, 10000)));
@@ -64,6 +66,7 @@ public sealed class ComaTests : Scene
         Assert.InRange(look.y, 4f, 7f);
         Assert.InRange(look.x, 355f, 357f);
         Assert.Equal((true, 100, false), (voice.IsMuted, player.health, player.isPlayerDead));
+        Assert.Equal(3f, girl.transform.position.z);
         Assert.False(girl.PlayerIsTargetable(player));
         Assert.Null(girl.CheckLineOfSightForPlayer());
         Assert.Null(girl.MeetsStandardPlayerCollisionConditions(player.thisController));
