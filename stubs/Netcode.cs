@@ -35,7 +35,7 @@ namespace Unity.Netcode
         public bool IsServer { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
-        public IReadOnlyList<ulong> ConnectedClientsIds => peers.Where(p => p.IsListening).Select(p => p.LocalClientId).ToList();
+        public IReadOnlyList<ulong> ConnectedClientsIds => peers.Select(p => p.LocalClientId).ToList();
 
         public void SetSingleton() => Singleton = this;
 
@@ -60,7 +60,7 @@ namespace Unity.Netcode
         public void Shutdown() { IsListening = false; peers.Remove(this); }
         void OnDestroy() => Shutdown();
 
-        internal NetworkManager Peer(ulong clientId) => IsListening ? peers.FirstOrDefault(p => p.IsListening && p.LocalClientId == clientId) : null;
+        internal NetworkManager Peer(ulong clientId) => IsListening ? peers.FirstOrDefault(p => p.LocalClientId == clientId) : null;
     }
 
     public sealed class CustomMessagingManager
