@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using Dissonance;
 using GameNetcodeStuff;
 using HarmonyLib;
@@ -270,11 +271,11 @@ namespace BoiledOneMod
                     {
                         // The ghost instance is pushed just before the call and takes over its
                         // labels, so jumps to the call still load the extra argument.
-                        var girl = new CodeInstruction(global::System.Reflection.Emit.OpCodes.Ldarg_0);
+                        var girl = new CodeInstruction(OpCodes.Ldarg_0);
                         girl.labels.AddRange(instruction.labels);
                         instruction.labels.Clear();
                         yield return girl;
-                        instruction.opcode = global::System.Reflection.Emit.OpCodes.Call;
+                        instruction.opcode = OpCodes.Call;
                         instruction.operand = AccessTools.Method(typeof(ComaManager), nameof(ComaManager.Capture));
                         replaced++;
                     }
@@ -363,7 +364,7 @@ namespace BoiledOneMod
                     "ScrollMouse_performed", "UseUtilitySlot_performed", "InspectItem_performed", "QEItemInteract_performed",
                     "ItemSecondaryUse_performed", "ItemTertiaryUse_performed", "Discard_performed", "Emote1_performed",
                     "Emote2_performed" };
-                return actions.Select(n => (MethodBase)AccessTools.Method(typeof(PlayerControllerB), n));
+                return actions.Select(n => AccessTools.Method(typeof(PlayerControllerB), n));
             }
             static bool Prefix(PlayerControllerB __instance) { return !Has(__instance); }
         }
