@@ -63,27 +63,27 @@ public sealed class BoiledVisual : MonoBehaviour
             skinned.BakeMesh(posedMesh); // static authored pose
             if (posedMesh.vertexCount == 0) throw new System.Exception("Cannot bake Boiled One mesh");
             posedMesh.RecalculateBounds();
-            var rigidRenderer = new GameObject("BoiledOneFixedMesh");
-            rigidRenderer.transform.SetParent(skinned.transform, false);
-            rigidRenderer.AddComponent<MeshFilter>().sharedMesh = posedMesh;
-            var mesh = rigidRenderer.AddComponent<MeshRenderer>();
-            mesh.sharedMaterials = skinned.sharedMaterials;
-            mesh.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            mesh.receiveShadows = skinned.receiveShadows;
-            mesh.renderingLayerMask = skinned.renderingLayerMask;
-            mesh.lightProbeUsage = skinned.lightProbeUsage;
-            mesh.reflectionProbeUsage = skinned.reflectionProbeUsage;
+            var rigidObject = new GameObject("BoiledOneFixedMesh");
+            rigidObject.transform.SetParent(skinned.transform, false);
+            rigidObject.AddComponent<MeshFilter>().sharedMesh = posedMesh;
+            var rigidRenderer = rigidObject.AddComponent<MeshRenderer>();
+            rigidRenderer.sharedMaterials = skinned.sharedMaterials;
+            rigidRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            rigidRenderer.receiveShadows = skinned.receiveShadows;
+            rigidRenderer.renderingLayerMask = skinned.renderingLayerMask;
+            rigidRenderer.lightProbeUsage = skinned.lightProbeUsage;
+            rigidRenderer.reflectionProbeUsage = skinned.reflectionProbeUsage;
             skinned.enabled = false;
-            stableRenderers.Add(mesh);
+            stableRenderers.Add(rigidRenderer);
         }
-        foreach (var mesh in visual.GetComponentsInChildren<MeshRenderer>(true))
-            if (!stableRenderers.Contains(mesh)) stableRenderers.Add(mesh);
+        foreach (var meshRenderer in visual.GetComponentsInChildren<MeshRenderer>(true))
+            if (!stableRenderers.Contains(meshRenderer)) stableRenderers.Add(meshRenderer);
         replacements = stableRenderers.ToArray();
         if (replacements.Length == 0) throw new System.Exception("Boiled One has no usable renderers");
 
         // Measure the stable mesh itself in the holder's local space.
         Bounds bounds = new Bounds();
-        bool started = true;
+        bool noCorners = true;
         foreach (var renderer in replacements)
         {
             var filter = renderer.GetComponent<MeshFilter>();
@@ -96,12 +96,12 @@ public sealed class BoiledVisual : MonoBehaviour
                 Vector3 corner = local.center + Vector3.Scale(local.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 corner = holder.InverseTransformPoint(renderer.transform.TransformPoint(corner));
-                if (started) { bounds = new Bounds(corner, Vector3.zero); started = false; }
+                if (noCorners) { bounds = new Bounds(corner, Vector3.zero); noCorners = false; }
                 else bounds.Encapsulate(corner);
             }
         }
         authoredHeight = bounds.size.y;
-        if (started || authoredHeight < .00001f || float.IsNaN(authoredHeight) || float.IsInfinity(authoredHeight))
+        if (noCorners || authoredHeight < .00001f || float.IsNaN(authoredHeight) || float.IsInfinity(authoredHeight))
             throw new System.Exception("Boiled One geometry has invalid height");
         // Put the floor of the model on the holder origin.
         groundCenter = new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
@@ -147,10 +147,10 @@ public sealed class BoiledVisual : MonoBehaviour
             girl.hauntingPlayer == GameNetworkManager.Instance.localPlayerController;
         // The originals are hidden every frame, since game code may turn them back on.
         foreach (var original in originals) if (original) original.forceRenderingOff = true;
-        foreach (var mesh in replacements)
+        foreach (var replacement in replacements)
         {
-            mesh.gameObject.layer = visible ? 19 : 23;
-            mesh.enabled = visible;
+            replacement.gameObject.layer = visible ? 19 : 23;
+            replacement.enabled = visible;
         }
     }
 
