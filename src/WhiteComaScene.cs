@@ -115,12 +115,12 @@ namespace BoiledOneMod
             {
                 MeshFilter filter = renderer.GetComponent<MeshFilter>();
                 if (!filter || !filter.sharedMesh) continue;
-                Mesh mesh = filter.sharedMesh; Vector3[] vertices = mesh.vertices; Material[] materials = renderer.sharedMaterials;
+                Mesh mesh = filter.sharedMesh; Vector3[] vertices = mesh.vertices; Material[] sharedMaterials = renderer.sharedMaterials;
                 for (int submesh = 0; submesh < mesh.subMeshCount; submesh++)
                 {
                     // A submesh counts as eye geometry if its material name contains "eye",
                     // ignoring case. Submeshes beyond the material array are never eyes.
-                    bool eye = submesh < materials.Length && materials[submesh] && materials[submesh].name.IndexOf("eye", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool eye = submesh < sharedMaterials.Length && sharedMaterials[submesh] && sharedMaterials[submesh].name.IndexOf("eye", StringComparison.OrdinalIgnoreCase) >= 0;
                     foreach (int i in mesh.GetIndices(submesh))
                     {
                         // Points are gathered in model-local space, so the result stays valid
