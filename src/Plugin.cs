@@ -144,11 +144,11 @@ public sealed class Plugin : BaseUnityPlugin
     girl.breathingSFX = Silence;
     if (girl.creatureVoice) { girl.creatureVoice.Stop(); girl.creatureVoice.mute = true; }
     if (girl.creatureSFX) { girl.creatureSFX.Stop(); girl.creatureSFX.mute = true; }
-    foreach (var e in girl.GetComponentsInChildren<PlayAudioAnimationEvent>(true))
+    foreach (var animationEvent in girl.GetComponentsInChildren<PlayAudioAnimationEvent>(true))
     {
-      e.audioClip = e.audioClip2 = e.audioClip3 = Silence;
-      e.randomClips = new AudioClip[] { Silence };
-      e.randomClips2 = new AudioClip[] { Silence };
+      animationEvent.audioClip = animationEvent.audioClip2 = animationEvent.audioClip3 = Silence;
+      animationEvent.randomClips = new AudioClip[] { Silence };
+      animationEvent.randomClips2 = new AudioClip[] { Silence };
     }
   }
 
