@@ -95,6 +95,10 @@ public static class Host
         return girl;
     }
 
+    /// <summary>The source that the plug-in adds to a ghost for its trumpets and chase speech.</summary>
+    public static AudioSource HauntingSource(DressGirlAI girl) =>
+        Array.Find(girl.GetComponentsInChildren<AudioSource>(true), s => s.gameObject.name == "BoiledOneHauntingAudio");
+
     public static AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
 
     static GameObject Child(GameObject parent, string name, Vector3 localPosition)

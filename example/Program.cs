@@ -12,7 +12,7 @@ Host.Run(1);
 
 var girl = Host.SpawnGhost(player, new Vector3(0, 0, 12));
 Host.Run(0.5f);
-var trumpet = Array.Find(girl.GetComponentsInChildren<AudioSource>(true), s => s.gameObject.name == "BoiledOneHauntingAudio");
+var trumpet = Host.HauntingSource(girl);
 Console.WriteLine("[Host] The ghost spawned; the Boiled One model stands in her place: " + (girl.GetComponent<BoiledVisual>() ? "yes" : "no"));
 
 girl.SetHauntStarePosition(new Vector3(0, 0, 8));

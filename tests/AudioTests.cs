@@ -32,7 +32,7 @@ public sealed class AudioTests : Scene
         otherEvents.PlayAudio1();
         Assert.Equal((true, true), (other.creatureVoice.isPlaying, otherEvents.audioToPlay.isPlaying));
 
-        var source = HauntingSource(girl);
+        var source = Host.HauntingSource(girl);
         string previous = null;
         for (int stare = 0; stare < 12; stare++)
         {
@@ -59,7 +59,7 @@ public sealed class AudioTests : Scene
         var player = Host.MakePlayer(0, true);
         var girl = Host.SpawnGhost(player, Vector3.zero);
         Host.Run(0.1f);
-        var source = HauntingSource(girl);
+        var source = Host.HauntingSource(girl);
         girl.SetHauntStarePosition(Vector3.zero);
         girl.EnableEnemyMesh(false);
         Assert.False(source.isPlaying);
@@ -87,10 +87,10 @@ public sealed class AudioTests : Scene
         {
             girl.SetHauntStarePosition(Vector3.zero);
             Host.Run(0.1f);
-            Assert.False(HauntingSource(girl).isPlaying);
+            Assert.False(Host.HauntingSource(girl).isPlaying);
             Plugin.AudioLoaded = true;
             Host.Run(0.1f);
-            Assert.True(HauntingSource(girl).isPlaying);
+            Assert.True(Host.HauntingSource(girl).isPlaying);
         }
         finally { Plugin.AudioLoaded = true; }
     }

@@ -69,9 +69,6 @@ public abstract class Scene : IDisposable
         Host.Run(0.1f);
     }
 
-    protected static AudioSource HauntingSource(DressGirlAI girl) =>
-        Array.Find(girl.GetComponentsInChildren<AudioSource>(true), s => s.gameObject.name == "BoiledOneHauntingAudio");
-
     protected static void Send(NetworkManager from, string message, ulong to, ulong player, bool? active)
     {
         using var writer = new FastBufferWriter(16, Allocator.Temp);
